@@ -1,0 +1,10 @@
+namespace GlApiIntegration.Dto
+{
+    /// <summary>
+    /// Line response with no mapped fields.
+    /// </summary>
+    public class ResponseLedgerJournalLineDto
+    {
+
+    }
+}
