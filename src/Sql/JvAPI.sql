@@ -1,0 +1,35 @@
+IF NOT EXISTS(SELECT * FROM sys.tables WHERE name='JvAPI')
+BEGIN
+CREATE TABLE [dbo].[JvAPI](
+    [SerialAuto] [int] NOT NULL,
+    [AccountCode] [nvarchar](100) NULL,
+    [CostCenter] [nvarchar](150) NULL,
+    [EmployeeCode] [int] NULL,
+    [LineValue] [float] NULL,
+    [BandCode] [int] NULL,
+    [Cost0] [nvarchar](20) NULL,
+    [Cost1] [nvarchar](20) NULL,
+    [Cost2] [nvarchar](20) NULL,
+    [Cost3] [nvarchar](20) NULL,
+    [Cost4] [nvarchar](20) NULL,
+    [Cost5] [nvarchar](20) NULL,
+    [LineDescription] [nvarchar](150) NULL,
+    [JvDescriptions] [nvarchar](150) NULL,
+    [MDT] [datetime] NULL,
+    [GeneralTypeCode] [int] NULL,
+    [GeneralTypeDescriptions] [nvarchar](200) NULL,
+    [DebitCredit] [nvarchar](1) NULL,
+    [SyncStartDateTime] [datetime] NULL,
+    [SyncEndDateTime] [datetime] NULL,
+    [SyncTokenResponse] [nvarchar](max) NULL,
+    [SyncHeaderRequest] [nvarchar](max) NULL,
+    [SyncHeaderResponse] [nvarchar](max) NULL,
+    [SyncLineRequest] [nvarchar](max) NULL,
+    [SyncLineResponse] [nvarchar](max) NULL,
+    [PYear] [smallint] NULL,
+    [Period] [tinyint] NULL,
+    [CostCenterTypeJvText] [nvarchar](200) NULL,
+    [JvSemesterText] [nvarchar](200) NULL,
+    [PostingDate] [datetime] NULL
+) ON [PRIMARY]
+END
