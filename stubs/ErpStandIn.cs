@@ -67,13 +67,12 @@ namespace GlApiIntegration.Stubs
             if (!authorization.StartsWith("Bearer ") || !_tokens.Contains(authorization.Substring(7)))
                 return (401, Error("Unauthorized", "No valid bearer token."));
             JsonObject entity = JsonNode.Parse(body).AsObject();
-            string batch = (string)entity["JournalBatchNumber"];
             entity["@odata.context"] = $"http://127.0.0.1:5080/data/$metadata#{request.Url.AbsolutePath.Substring(6)}/$entity";
             if (request.Url.AbsolutePath == "/data/LedgerJournalHeaders")
             {
                 if (string.IsNullOrEmpty((string)entity["JournalName"]))
                     return (400, Error("BadRequest", "JournalName is required."));
-                batch = (Headers.Count + 1).ToString("D6");
+                string batch = (Headers.Count + 1).ToString("D6");
                 entity["@odata.etag"] = $"W/\"{batch}\"";
                 entity["JournalBatchNumber"] = batch;
                 entity["AccountingCurrency"] = "EGP";
@@ -87,6 +86,7 @@ namespace GlApiIntegration.Stubs
             }
             if (request.Url.AbsolutePath == "/data/LedgerJournalLines")
             {
+                string batch = (string)entity["JournalBatchNumber"];
                 if (!Headers.Any(header => (string)header["JournalBatchNumber"] == batch))
                     return (400, Error("BadRequest", $"Journal batch '{batch}' does not exist."));
                 Lines.Add(entity);

@@ -207,30 +207,39 @@ namespace GlApiIntegration.Stubs
         private static IEnumerable<string> Statements(string sql)
         {
             StringBuilder statement = new StringBuilder();
+            string Take()
+            {
+                string text = statement.ToString().Trim();
+                statement.Clear();
+                return text;
+            }
+
             int depth = 0;
             string[] parts = Regex.Split(sql, "('(?:[^']|'')*')"); // code, literal, code, literal, ...
             for (int p = 0; p < parts.Length; p++)
             {
+                if (p % 2 == 1)
+                {
+                    statement.Append(parts[p]);
+                    continue;
+                }
                 string code = parts[p];
-                if (p % 2 == 0)
-                    foreach ((string pattern, string replacement) in Rewrites)
-                        code = Regex.Replace(code, pattern, replacement, RegexOptions.IgnoreCase);
+                foreach ((string pattern, string replacement) in Rewrites)
+                    code = Regex.Replace(code, pattern, replacement, RegexOptions.IgnoreCase);
                 foreach (char c in code)
                 {
-                    if (p % 2 == 0)
-                        depth += c == '(' ? 1 : c == ')' ? -1 : 0;
-                    if (p % 2 == 0 && depth == 0 && (c == '\n' || c == ';'))
+                    depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+                    if (depth == 0 && (c == '\n' || c == ';'))
                     {
-                        if (statement.ToString().Trim() != "")
-                            yield return statement.ToString().Trim();
-                        statement.Clear();
+                        if (Take() is { Length: > 0 } text)
+                            yield return text;
                     }
                     else
                         statement.Append(c);
                 }
             }
-            if (statement.ToString().Trim() != "")
-                yield return statement.ToString().Trim();
+            if (Take() is { Length: > 0 } last)
+                yield return last;
         }
 
         /// <summary>

@@ -17,6 +17,12 @@ namespace GlApiIntegration.Tests
 
         private static readonly string Root = FindRoot(AppContext.BaseDirectory);
 
+        /// <summary>
+        /// The built program, of the same configuration (bin/&lt;configuration&gt;/net10.0) as the tests.
+        /// </summary>
+        private static readonly string ProgramDll = Path.Combine(Root, "src", "bin",
+            Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory))), "net10.0", "GlApiIntegration.dll");
+
         public class Database
         {
             public Database()
@@ -121,11 +127,9 @@ namespace GlApiIntegration.Tests
         /// </summary>
         private static string RunProgram()
         {
-            string configuration = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory)));
-            string program = Path.Combine(Root, "src", "bin", configuration, "net10.0", "GlApiIntegration.dll");
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", program)
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", ProgramDll)
             {
-                RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(program)
+                RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Path.GetDirectoryName(ProgramDll)
             };
             using Process process = Process.Start(start);
             process.StandardInput.Close();
