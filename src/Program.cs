@@ -94,11 +94,13 @@ namespace GlApiIntegration
                     if (string.IsNullOrEmpty(responseLedgerJournalHeaderDto.JournalBatchNumber))
                         return;
 
-                    // Lines post one at a time in EmployeeCode order; the response is not checked,
-                    // so a rejected line does not stop the loop.
+                    // Lines post one at a time in EmployeeCode order; a rejected line stops the run
+                    // and the rows stay in JvAPI.
                     ResponseLedgerJournalLineDto responseLedgerJournalLineDto =
                         await PostLedgerJournalLines(responseTokenDto.access_token,
                             responseLedgerJournalHeaderDto.JournalBatchNumber, item);
+                    if (responseLedgerJournalLineDto == null)
+                        return;
                 }
 
                 Console.Write("\n");
@@ -108,7 +110,7 @@ namespace GlApiIntegration
                 Console.WriteLine(
                     $"History of management level '{generalTypeDescription}' transfer were started at {DateTime.Now} with JournalBatchNumber:{responseLedgerJournalHeaderDto.JournalBatchNumber}");
                 // Rows are moved to history only after all lines of this level were sent.
-                BackupData(year, month, responseLedgerJournalHeaderDto.JournalBatchNumber);
+                BackupData(year, month, responseLedgerJournalHeaderDto.JournalBatchNumber, generalTypeDescription);
                 Console.WriteLine(
                     $"History of management level '{generalTypeDescription}' transfer were finished at {DateTime.Now} with JournalBatchNumber:{responseLedgerJournalHeaderDto.JournalBatchNumber}");
                 Console.WriteLine(sepLine);
@@ -177,7 +179,7 @@ namespace GlApiIntegration
                 JournalName = generalTypeDescriptions.Trim(),
             };
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -191,7 +193,7 @@ namespace GlApiIntegration
                 "UPDATE [dbo].[JvAPI] SET [SyncHeaderRequest]=N'" + serlizedRequest.Replace("'", "''") +
                 "' WHERE [GeneralTypeDescriptions]=N'" + generalTypeDescriptions.Replace("'", "''") + "'");
 
-            HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalHeader"] ?? "", content);
+            using HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalHeader"] ?? "", content);
             string data = await response.Content.ReadAsStringAsync();
 
             // Response body is logged regardless of status code.
@@ -223,14 +225,14 @@ namespace GlApiIntegration
 
         /// <summary>
         /// Posts a single journal line under the given batch and records timing plus request and
-        /// response on that row by SerialAuto.
+        /// response on that row by SerialAuto. Returns null when the line is rejected.
         /// </summary>
         private static async Task<ResponseLedgerJournalLineDto> PostLedgerJournalLines(string token, string journalBatchNumber, JvAPIDto jvAPIDto)
         {
             RequestLedgerJournalLineDto requestLedgerJournalLineDto = new RequestLedgerJournalLineDto(
                 journalBatchNumber, jvAPIDto.FillDebitAmount, jvAPIDto.FillCreditAmount, jvAPIDto.FillMDT, jvAPIDto.FillAccountCode, jvAPIDto.FillCostCenter);
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -244,7 +246,7 @@ namespace GlApiIntegration
             int effectedRowes = DapperDataLayer.Execute(connectionString,
             $"UPDATE [dbo].[JvAPI] SET [SyncStartDateTime]='{DateTime.Now:yyyy-MM-dd HH:mm:ss}', [SyncLineRequest]=N'{serlizedRequest.Replace("'", "''")}' WHERE [SerialAuto]={jvAPIDto.SerialAuto}");
 
-            HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalLine"] ?? "", content);
+            using HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalLine"] ?? "", content);
 
             string data =  await response.Content.ReadAsStringAsync();
 
@@ -271,10 +273,10 @@ namespace GlApiIntegration
             }
 
 
-            return result.Response;
+            return result.IsSucceded ? result.Response : null;
         }
 
-        private static void BackupData(int year, int month, string journalBatchNumber)
+        private static void BackupData(int year, int month, string journalBatchNumber, string generalTypeDescription)
         {
             // Table suffix is year plus two-digit month, for example 2024 and 3 give 202403,
             // making JvAPI202403.
@@ -287,16 +289,16 @@ namespace GlApiIntegration
                               "([SerialAuto] [int] NOT NULL, [AccountCode] [nvarchar](100) NULL, [CostCenter] [nvarchar](150) NULL, [EmployeeCode] [int] NULL, [LineValue] [float] NULL, [BandCode] [int] NULL, [Cost0] [nvarchar](20) NULL, [Cost1] [nvarchar](20) NULL, [Cost2] [nvarchar](20) NULL, [Cost3] [nvarchar](20) NULL, [Cost4] [nvarchar](20) NULL, [Cost5] [nvarchar](20) NULL, [LineDescription] [nvarchar](150) NULL, [JvDescriptions] [nvarchar](150) NULL, [MDT] [datetime] NULL, [GeneralTypeCode] [int] NULL, [GeneralTypeDescriptions] [nvarchar](200) NULL, [DebitCredit] [nvarchar](1) NULL, [SyncStartDateTime] [datetime] NULL, [SyncEndDateTime] [datetime] NULL, [SyncTokenResponse] [nvarchar](max) NULL, [SyncHeaderRequest] [nvarchar](max) NULL, [SyncHeaderResponse] [nvarchar](max) NULL, [SyncLineRequest] [nvarchar](max) NULL, [SyncLineResponse] [nvarchar](max) NULL, [PYear] [smallint] NULL, [Period] [tinyint] NULL, [CostCenterTypeJvText] [nvarchar](200) NULL, [JvSemesterText] [nvarchar](200) NULL, [PostingDate] [datetime] NULL, [JournalBatchNumber] [nvarchar](50) NULL) ON [PRIMARY]");
             sqlCmd.AppendLine("END");
 
-            // Copies all of JvAPI, not just this level, stamping every row with this batch number.
+            // Copies this level's rows of JvAPI, stamping each with this batch number.
             sqlCmd.AppendLine("INSERT INTO " + "JvAPI" + tableName +
                               " ([SerialAuto],[AccountCode],[CostCenter],[EmployeeCode],[LineValue],[BandCode],[Cost0],[Cost1],[Cost2],[Cost3],[Cost4],[Cost5],[LineDescription],[JvDescriptions],[MDT],[GeneralTypeCode],[GeneralTypeDescriptions],[DebitCredit],[SyncStartDateTime],[SyncEndDateTime],[SyncTokenResponse],[SyncHeaderRequest],[SyncHeaderResponse],[SyncLineRequest],[SyncLineResponse],[PYear],[Period],[CostCenterTypeJvText],[JvSemesterText],[PostingDate],[JournalBatchNumber])" +
                               " SELECT [SerialAuto],[AccountCode],[CostCenter],[EmployeeCode],[LineValue],[BandCode],[Cost0],[Cost1],[Cost2],[Cost3],[Cost4],[Cost5],[LineDescription],[JvDescriptions],[MDT],[GeneralTypeCode],[GeneralTypeDescriptions],[DebitCredit],[SyncStartDateTime],[SyncEndDateTime],[SyncTokenResponse],[SyncHeaderRequest],[SyncHeaderResponse],[SyncLineRequest],[SyncLineResponse],[PYear],[Period],[CostCenterTypeJvText],[JvSemesterText],[PostingDate],N'" +
-                              journalBatchNumber?.Replace("'", "''") + "' FROM JvAPI");
-            // Delete runs in the same batch as the insert, right after it, so later levels read
-            // from an emptied table.
-            sqlCmd.AppendLine("DELETE JvAPI");
+                              journalBatchNumber?.Replace("'", "''") + "' FROM JvAPI WHERE [GeneralTypeDescriptions]=@GeneralTypeDescriptions");
+            // Delete runs in the same batch as the insert, right after it, and leaves later levels'
+            // rows in JvAPI.
+            sqlCmd.AppendLine("DELETE JvAPI WHERE [GeneralTypeDescriptions]=@GeneralTypeDescriptions");
 
-            DapperDataLayer.Execute(connectionString, sqlCmd.ToString());
+            DapperDataLayer.Execute(connectionString, sqlCmd.ToString(), new { GeneralTypeDescriptions = generalTypeDescription });
         }
     }
 }

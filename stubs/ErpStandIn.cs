@@ -1,6 +1,7 @@
 // Stand-in for the ERP's sign-in (OAuth client credentials) and its OData journal service
 // (LedgerJournalHeaders, LedgerJournalLines) on http://127.0.0.1:5080. Tokens are random and checked,
-// batch numbers count up, and each header and line it takes is printed.
+// batch numbers count up, a line without a main account is refused, and each header and line it takes
+// is printed.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -89,6 +90,8 @@ namespace GlApiIntegration.Stubs
                 string batch = (string)entity["JournalBatchNumber"];
                 if (!Headers.Any(header => (string)header["JournalBatchNumber"] == batch))
                     return (400, Error("BadRequest", $"Journal batch '{batch}' does not exist."));
+                if (((string)entity["AccountDisplayValue"]).StartsWith('|'))
+                    return (400, Error("BadRequest", "AccountDisplayValue has no main account."));
                 Lines.Add(entity);
                 entity["LineNumber"] = Lines.Count(line => (string)line["JournalBatchNumber"] == batch);
                 Console.WriteLine($"Line {batch}: {entity["AccountDisplayValue"]} debit {entity["DebitAmount"]} credit {entity["CreditAmount"]} on {entity["TransDate"]}");

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: speaks SQL Server's wire protocol (TDS) on 127.0.0.1:1433 to System.Data.SqlClient
 // and runs each SQL batch on SQLite, rewriting only the T-SQL that SQLite lacks and that the program or
-// its schema sends. Plain SQL batches only: no RPC, no TLS, no MARS.
+// its schema sends. SQL batches, and sp_executesql with NVARCHAR values as SqlClient sends a command with
+// parameters; no other RPC, no TLS, no MARS.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -35,7 +36,7 @@ namespace GlApiIntegration.Stubs
         public void RunScript(string path)
         {
             using SqliteConnection db = Open();
-            RunBatch(db, File.ReadAllText(path), new BinaryWriter(Stream.Null));
+            RunBatch(db, File.ReadAllText(path), new BinaryWriter(Stream.Null), new());
         }
 
         public void Start()
@@ -78,12 +79,15 @@ namespace GlApiIntegration.Stubs
                             w.Write(new byte[] { 0x01, 0, 11, 0, 1, 0x04, 0, 12, 0, 1, 0xFF, 0x02, 0x00 });
                         else if (type == 0x10)
                             LoginAck(w);
-                        else if (type == 0x01)
+                        else if (type == 0x01 || type == 0x03)
                         {
                             int headers = BitConverter.ToInt32(message, 0);
                             try
                             {
-                                RunBatch(db, Encoding.Unicode.GetString(message, headers, message.Length - headers), w);
+                                if (type == 0x01)
+                                    RunBatch(db, Encoding.Unicode.GetString(message, headers, message.Length - headers), w, new());
+                                else
+                                    ExecuteSql(db, new BinaryReader(new MemoryStream(message, headers, message.Length - headers)), w);
                             }
                             catch (SqliteException e)
                             {
@@ -138,6 +142,9 @@ namespace GlApiIntegration.Stubs
             w.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04 });
             ByteLengthText(w, server);
             w.Write(new byte[] { 1, 0, 0, 0 });
+            // ENVCHANGE of the SQL collation (type 7, 5 bytes new, none old), which SqlClient writes
+            // into each NVARCHAR parameter it sends.
+            w.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
             Done(w, 0x00, 0);
         }
 
@@ -171,15 +178,36 @@ namespace GlApiIntegration.Stubs
         }
 
         /// <summary>
-        /// Runs each statement of the batch; IF NOT EXISTS(query) runs the BEGIN ... END block after it only
-        /// when the query finds no row. Throws SqliteException at the first failing statement.
+        /// An RPC of sp_executesql (procedure id 10): the statement, the parameter declarations, then each
+        /// parameter as name, status and NVARCHAR type info (maximum length, collation) and value.
         /// </summary>
-        private static void RunBatch(SqliteConnection db, string sql, BinaryWriter w)
+        private static void ExecuteSql(SqliteConnection db, BinaryReader r, BinaryWriter w)
+        {
+            r.ReadBytes(6); // 0xFFFF, procedure id, option flags
+            List<(string Name, object Value)> values = new List<(string, object)>();
+            while (r.BaseStream.Position < r.BaseStream.Length)
+            {
+                string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
+                r.ReadBytes(9); // status, type, maximum length, collation
+                ushort length = r.ReadUInt16();
+                values.Add((name, length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length))));
+            }
+            RunBatch(db, (string)values[0].Value, w, values.Skip(2).ToList());
+        }
+
+        /// <summary>
+        /// Runs each statement of the batch with the given parameters; IF NOT EXISTS(query) runs the
+        /// BEGIN ... END block after it only when the query finds no row. Throws SqliteException at the
+        /// first failing statement.
+        /// </summary>
+        private static void RunBatch(SqliteConnection db, string sql, BinaryWriter w, List<(string Name, object Value)> parameters)
         {
             bool skip = false;
             foreach (string statement in Statements(sql))
             {
                 using SqliteCommand command = db.CreateCommand();
+                foreach ((string name, object value) in parameters)
+                    command.Parameters.AddWithValue(name, value);
                 Match ifNotExists = Regex.Match(statement, @"^IF\s+NOT\s+EXISTS\s*\((.*)\)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (ifNotExists.Success)
                 {

@@ -52,7 +52,7 @@ namespace GlApiIntegration.Dto
                 // Only cost centers with at least twelve pipe segments get segments 9 to 11
                 // replaced, for example 12 segments keep 0 to 8 and get type, employee and
                 // semester.
-                if (CostCenter.Split('|').Length >= 12)
+                if (CostCenter?.Split('|').Length >= 12)
                 {
                     string[] costCenterArr = CostCenter.Split('|');
                     costCenterArr[9] = CostCenterTypeJvText;

@@ -26,10 +26,10 @@ namespace GlApiIntegration.Dto
         public string PostingLayer { get; set; }
         public string IsPosted { get; set; }
         /// <summary>
-        /// Totals are read as whole numbers.
+        /// Totals are currency amounts and may carry fractions.
         /// </summary>
-        public int JournalTotalCredit { get; set; }
-        public int JournalTotalDebit { get; set; }
+        public decimal JournalTotalCredit { get; set; }
+        public decimal JournalTotalDebit { get; set; }
 
 
 

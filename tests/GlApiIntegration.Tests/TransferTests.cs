@@ -86,18 +86,19 @@ namespace GlApiIntegration.Tests
         }
 
         [Fact]
-        public void Archive_MovesRowsToTheMonthTableWithTheirBatchAndAppendsLaterRuns()
+        public void Archive_MovesEachLevelsRowsToTheMonthTableWithItsBatchAndAppendsLaterRuns()
         {
             using ErpStandIn erp = new ErpStandIn();
             erp.Start();
-            DapperDataLayer.Execute(ConnectionString, Insert + "(1, N'610100', N'01', 1001, 100, '2026-11-30', N'Staff', N'D', 2026, 11)");
+            DapperDataLayer.Execute(ConnectionString, Insert + "(1, N'610100', N'01', 1001, 100, '2026-11-30', N'Staff', N'D', 2026, 11)\n"
+                + Insert + "(3, N'610100', N'01', 1003, 100, '2026-11-30', N'Workers', N'D', 2026, 11)");
             RunProgram();
             DapperDataLayer.Execute(ConnectionString, Insert + "(2, N'610100', N'01', 1001, 100, '2026-11-30', N'Staff', N'D', 2026, 11)");
             RunProgram();
 
             Assert.Empty(DapperDataLayer.Query<int>(ConnectionString, "SELECT SerialAuto FROM [dbo].[JvAPI]"));
-            Assert.Equal(new[] { "1 000001", "2 000002" },
-                DapperDataLayer.Query<string>(ConnectionString, "SELECT SerialAuto || ' ' || JournalBatchNumber FROM JvAPI202611 ORDER BY SerialAuto"));
+            Assert.Equal(new[] { "1 Staff 000001", "2 Staff 000003", "3 Workers 000002" },
+                DapperDataLayer.Query<string>(ConnectionString, "SELECT SerialAuto || ' ' || GeneralTypeDescriptions || ' ' || JournalBatchNumber FROM JvAPI202611 ORDER BY SerialAuto"));
         }
 
         [Fact]
@@ -117,6 +118,12 @@ namespace GlApiIntegration.Tests
             Assert.Empty(erp.Lines);
             Assert.DoesNotContain("Data transfer was finished", refused);
             Assert.Equal(new[] { 2 }, DapperDataLayer.Query<int>(ConnectionString, "SELECT SerialAuto FROM [dbo].[JvAPI]"));
+
+            // The second line, with no main account, is refused: no history copy, both rows stay.
+            DapperDataLayer.Execute(ConnectionString, "DELETE FROM [dbo].[JvAPI]\n" + Insert + "(3, N'610100', N'01', 1001, 100, '2026-11-30', N'Staff', N'D', 2026, 11)\n"
+                + Insert + "(4, NULL, N'01', 1002, 100, '2026-11-30', N'Staff', N'C', 2026, 11)");
+            Assert.DoesNotContain("Data transfer was finished", RunProgram());
+            Assert.Equal(new[] { 3, 4 }, DapperDataLayer.Query<int>(ConnectionString, "SELECT SerialAuto FROM [dbo].[JvAPI] ORDER BY SerialAuto"));
 
             DapperDataLayer.Execute(ConnectionString, "DELETE FROM [dbo].[JvAPI]");
             Assert.Contains("Data transfer was finished", RunProgram());

@@ -17,12 +17,12 @@ namespace SST.Dapper
         }
 
         /// <summary>
-        /// Returns the number of rows affected.
+        /// Returns the number of rows affected; param holds the values of the @names in the SQL.
         /// </summary>
-        public static int Execute(string connectionString, string sql)
+        public static int Execute(string connectionString, string sql, object param = null)
         {
             using (SqlConnection connection = new SqlConnection(connectionString))
-                return connection.Execute(sql);
+                return connection.Execute(sql, param);
         }
     }
 }
