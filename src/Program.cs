@@ -153,7 +153,7 @@ namespace GlApiIntegration
                 IRestResponse response = await client.ExecuteAsync(request);
                 // The raw token response is stored on every JvAPI row, overwriting the previous
                 // one.
-                int effectedRowes = DapperDataLayer.Execute(connectionString,
+                DapperDataLayer.Execute(connectionString,
                     "UPDATE [dbo].[JvAPI] SET [SyncTokenResponse]=N'" + response.Content.Replace("'", "''") + "'");
 
                 // A non-JSON or error body yields a token object whose access_token may be null.
@@ -189,7 +189,7 @@ namespace GlApiIntegration
             StringContent content = new StringContent(serlizedRequest,Encoding.UTF8, "application/json");
 
             // Request is logged before sending so it is kept even when the call fails.
-            int effectedRowes = DapperDataLayer.Execute(connectionString,
+            DapperDataLayer.Execute(connectionString,
                 "UPDATE [dbo].[JvAPI] SET [SyncHeaderRequest]=N'" + serlizedRequest.Replace("'", "''") +
                 "' WHERE [GeneralTypeDescriptions]=N'" + generalTypeDescriptions.Replace("'", "''") + "'");
 
@@ -197,7 +197,7 @@ namespace GlApiIntegration
             string data = await response.Content.ReadAsStringAsync();
 
             // Response body is logged regardless of status code.
-            effectedRowes = DapperDataLayer.Execute(connectionString,
+            DapperDataLayer.Execute(connectionString,
                 "UPDATE [dbo].[JvAPI] SET [SyncHeaderResponse]=N'" + data.Replace("'", "''") +
                 "' WHERE [GeneralTypeDescriptions]=N'" + generalTypeDescriptions.Replace("'", "''") + "'");
 
@@ -243,14 +243,14 @@ namespace GlApiIntegration
 
 
             // SyncStartDateTime and SyncEndDateTime bracket the HTTP call for this row.
-            int effectedRowes = DapperDataLayer.Execute(connectionString,
+            DapperDataLayer.Execute(connectionString,
             $"UPDATE [dbo].[JvAPI] SET [SyncStartDateTime]='{DateTime.Now:yyyy-MM-dd HH:mm:ss}', [SyncLineRequest]=N'{serlizedRequest.Replace("'", "''")}' WHERE [SerialAuto]={jvAPIDto.SerialAuto}");
 
             using HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalLine"] ?? "", content);
 
             string data =  await response.Content.ReadAsStringAsync();
 
-            effectedRowes = DapperDataLayer.Execute(connectionString,
+            DapperDataLayer.Execute(connectionString,
                 $"UPDATE [dbo].[JvAPI] SET [SyncEndDateTime]='{DateTime.Now:yyyy-MM-dd HH:mm:ss}', [SyncLineResponse]=N'{data.Replace("'", "''")}' WHERE [SerialAuto]={jvAPIDto.SerialAuto}");
 
            
