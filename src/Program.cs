@@ -185,12 +185,12 @@ namespace GlApiIntegration
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
          
-            string serlizedRequest = JsonConvert.SerializeObject(requestLedgerJournalHeaderDto);
-            StringContent content = new StringContent(serlizedRequest,Encoding.UTF8, "application/json");
+            string serializedRequest = JsonConvert.SerializeObject(requestLedgerJournalHeaderDto);
+            StringContent content = new StringContent(serializedRequest,Encoding.UTF8, "application/json");
 
             // Request is logged before sending so it is kept even when the call fails.
             DapperDataLayer.Execute(connectionString,
-                "UPDATE [dbo].[JvAPI] SET [SyncHeaderRequest]=N'" + serlizedRequest.Replace("'", "''") +
+                "UPDATE [dbo].[JvAPI] SET [SyncHeaderRequest]=N'" + serializedRequest.Replace("'", "''") +
                 "' WHERE [GeneralTypeDescriptions]=N'" + generalTypeDescriptions.Replace("'", "''") + "'");
 
             using HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalHeader"] ?? "", content);
@@ -238,13 +238,13 @@ namespace GlApiIntegration
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         
-            string serlizedRequest = JsonConvert.SerializeObject(requestLedgerJournalLineDto); 
-            StringContent content = new StringContent(serlizedRequest, Encoding.UTF8, "application/json");
+            string serializedRequest = JsonConvert.SerializeObject(requestLedgerJournalLineDto); 
+            StringContent content = new StringContent(serializedRequest, Encoding.UTF8, "application/json");
 
 
             // SyncStartDateTime and SyncEndDateTime bracket the HTTP call for this row.
             DapperDataLayer.Execute(connectionString,
-            $"UPDATE [dbo].[JvAPI] SET [SyncStartDateTime]='{DateTime.Now:yyyy-MM-dd HH:mm:ss}', [SyncLineRequest]=N'{serlizedRequest.Replace("'", "''")}' WHERE [SerialAuto]={jvAPIDto.SerialAuto}");
+            $"UPDATE [dbo].[JvAPI] SET [SyncStartDateTime]='{DateTime.Now:yyyy-MM-dd HH:mm:ss}', [SyncLineRequest]=N'{serializedRequest.Replace("'", "''")}' WHERE [SerialAuto]={jvAPIDto.SerialAuto}");
 
             using HttpResponseMessage response = await client.PostAsync(ConfigurationManager.AppSettings["LedgerJournalLine"] ?? "", content);
 

@@ -8,7 +8,7 @@ namespace GlApiIntegration.Dto
     /// </summary>
     public class RequestLedgerJournalHeaderDto
     {
-        private readonly string _desvription = "Payroll - ";
+        private readonly string _description = "Payroll - ";
         public RequestLedgerJournalHeaderDto(int month)
         {
             dataAreaId = "nu";
@@ -25,7 +25,7 @@ namespace GlApiIntegration.Dto
             {
 
                 // Month must be 1 to 12 or DateTime throws; month 3 gives "Payroll - Mar".
-                return (_desvription + new DateTime(1, Month, 1).ToString("MMM", CultureInfo.CreateSpecificCulture("en-US")));
+                return (_description + new DateTime(1, Month, 1).ToString("MMM", CultureInfo.CreateSpecificCulture("en-US")));
             }
         }
     }
