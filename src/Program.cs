@@ -55,22 +55,22 @@ namespace GlApiIntegration
             {
                 // The value is embedded with quotes doubled so a name like O'Brien stays one N''
                 // literal.
-                List<JvAPIDto> jvAPIDto = DapperDataLayer.Query<JvAPIDto>(connectionString,
+                List<JvAPIDto> jvAPIDtos = DapperDataLayer.Query<JvAPIDto>(connectionString,
                     "SELECT " +
                     " [SerialAuto], [EmployeeCode], [AccountCode], [CostCenter], [LineValue], [MDT], [GeneralTypeDescriptions], [DebitCredit], [PYear], [Period],[CostCenterTypeJvText],[JvSemesterText],[PostingDate]" +
                     " FROM [dbo].[JvAPI] WHERE [GeneralTypeDescriptions]=N'" + generalTypeDescription?.Replace("'", "''") +
                     "' ORDER BY EmployeeCode ASC");
                 // Every row of a level is assumed to share PYear and Period; the first row stands
                 // for all. An empty result would throw here.
-                year = jvAPIDto.FirstOrDefault().PYear;
-                month = jvAPIDto.FirstOrDefault().Period;
+                year = jvAPIDtos.FirstOrDefault().PYear;
+                month = jvAPIDtos.FirstOrDefault().Period;
 
                 // A fresh token is requested per level, so a long run does not depend on one
                 // token's lifetime.
                 ResponseTokenDto responseTokenDto = await GetToken();
 
                 ResponseLedgerJournalHeaderDto responseLedgerJournalHeaderDto =
-                    await PostLedgerJournalHeader(responseTokenDto.access_token, jvAPIDto.FirstOrDefault().Period,
+                    await PostLedgerJournalHeader(responseTokenDto.access_token, jvAPIDtos.FirstOrDefault().Period,
                         generalTypeDescription);
 
 
@@ -84,10 +84,10 @@ namespace GlApiIntegration
 
                 int lineNumber = 0;
 
-                foreach (JvAPIDto item in jvAPIDto)
+                foreach (JvAPIDto item in jvAPIDtos)
                 {
                     lineNumber++;
-                    Console.Write($"\r{lineNumber} Lines posted of {jvAPIDto.Count} Lines.");
+                    Console.Write($"\r{lineNumber} Lines posted of {jvAPIDtos.Count} Lines.");
 
                     // Without a batch number the lines cannot be attached, so the run stops and
                     // the rows stay in JvAPI.
